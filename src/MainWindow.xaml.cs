@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
@@ -466,7 +465,7 @@ namespace LauncherMU
                 // Reads the key's default value; a missing key yields null and is skipped, and
                 // registry errors are swallowed. Surrounding quotes are stripped so that
                 // File.Exists can test the bare path.
-                string value = Microsoft.Win32.Registry.GetValue(registryKey, string.Empty, null) as string;
+                string value = Registry.GetValue(registryKey, string.Empty, null) as string;
                 if (!string.IsNullOrWhiteSpace(value))
                     candidates.Add(value.Trim().Trim('"'));
             }
